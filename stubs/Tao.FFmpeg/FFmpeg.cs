@@ -8,6 +8,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 
+// The Native* structs are only ever filled by marshalling from the libraries.
+#pragma warning disable 0649
+
 namespace Tao.FFmpeg
 {
     public static class FFmpeg
