@@ -10,7 +10,7 @@ namespace ResyncMpeg2Audio.Tests
     /// </summary>
     static class Media
     {
-        public static readonly string Dir = Directory.CreateTempSubdirectory("resync-tests").FullName;
+        public static readonly string Dir = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "media")).FullName;
         private static readonly Lazy<string> _plain = new Lazy<string>(() => Make("x.mpg", 4, "", "-g 1"));
         private static readonly Lazy<string> _gapped = new Lazy<string>(() => Make("gap.mpg", 8, ",noise=alls=100:allf=t", "-bf 2 -af aselect='not(between(t,3,3.5))'"));
 
