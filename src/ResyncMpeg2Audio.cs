@@ -146,7 +146,7 @@ namespace ResyncMpeg2Audio
             // Only links that hold exactly two track items, one audio and one video, are resynced.
             var links = project.Objects.OfType<PremLink>().Where(l => l.TrackItems.Count == 2 && l.TrackItems.Any(t => t is PremAudioClipTrackItem) && l.TrackItems.Any(t => t is PremVideoClipTrackItem))
                 .Select(l => new { audio = l.TrackItems.OfType<PremAudioClipTrackItem>().First(), video = l.TrackItems.OfType<PremVideoClipTrackItem>().First() })
-                .Where(l => l.audio.MediaSource != null && l.video.MediaSource != null && l.audio.MediaSource.Media.ActualMediaFilePath == l.video.MediaSource.Media.ActualMediaFilePath && l.video.SubClip.Clip.InPoint != null && l.audio.SubClip.Clip.InPoint != null)
+                .Where(l => l.audio.MediaSource != null && l.video.MediaSource != null && l.audio.MediaSource.Media.ActualMediaFilePath == l.video.MediaSource.Media.ActualMediaFilePath && l.video.SubClip.Clip.InPoint != null && l.audio.SubClip.Clip.InPoint != null && l.video.SubClip.Clip.OutPoint != null && l.audio.SubClip.Clip.OutPoint != null)
                 .ToList();
 
             // Each distinct file is analysed once. A file that fails to load maps to null, and its

@@ -64,10 +64,13 @@ namespace ResyncMpeg2Audio.Tests
         {
             var input = Path.Combine(Media.Dir, "in.prproj");
             var result = Path.Combine(Media.Dir, "out.prproj");
-            new XDocument(new XElement("PremiereData", new XAttribute("Version", "3"),
+            var project = new XDocument(new XElement("PremiereData", new XAttribute("Version", "3"),
                 new XElement("Project", new XAttribute("ObjectID", "1")),
                 LinkedClips(10, Media.Gapped),
-                LinkedClips(20, Path.Combine(Media.Dir, "missing.mpg")))).Save(input);
+                LinkedClips(20, Path.Combine(Media.Dir, "missing.mpg")),
+                LinkedClips(30, Media.Gapped)));
+            project.Root.Elements("VideoClip").Single(e => e.Attribute("ObjectID").Value == "35").Element("Clip").Element("OutPoint").Remove();
+            project.Save(input);
             string output;
             Assert.Equal(0, Media.RunProgram(out output, input, result));
 
@@ -79,6 +82,7 @@ namespace ResyncMpeg2Audio.Tests
             Assert.Equal(PremFile.Second * 4, long.Parse(clips["16"].Element("OutPoint").Value) - audioIn);
             Assert.Equal((PremFile.Second * 4).ToString(), clips["15"].Element("InPoint").Value);
             Assert.Equal((PremFile.Second * 4).ToString(), clips["26"].Element("InPoint").Value);
+            Assert.Equal((PremFile.Second * 4).ToString(), clips["36"].Element("InPoint").Value);
         }
 
         /// <summary>A link of a video and an audio clip, both from 4 s to 8 s of the file.</summary>
