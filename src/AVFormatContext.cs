@@ -39,6 +39,8 @@ namespace ResyncMpeg2Audio
             var result = FFmpeg.av_read_frame(Ptr, packet.Ptr);
             // -5 is treated as end of file, giving null rather than an exception; any other
             // negative code throws.
+            if (result < 0)
+                packet.Dispose();
             if (result == -5)    // EOF
                 return null;
             if (result < 0)
@@ -48,11 +50,12 @@ namespace ResyncMpeg2Audio
         }
 
         /// <summary>
-        /// Reuses the caller's packet buffer instead of allocating one per read; returns false at
-        /// end of file.
+        /// Reuses the caller's packet buffer instead of allocating one per read, freeing the data of
+        /// the read before; returns false at end of file.
         /// </summary>
         public bool ReadPacket(AVPacket packet)
         {
+            FFmpeg.av_free_packet(packet.Ptr);
             var result = FFmpeg.av_read_frame(Ptr, packet.Ptr);
             if (result == -5)    // EOF
                 return false;

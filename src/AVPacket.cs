@@ -5,8 +5,8 @@ using Tao.FFmpeg;
 namespace ResyncMpeg2Audio
 {
     /// <summary>
-    /// The packet struct lives in zeroed unmanaged memory owned by this object and freed only by
-    /// Dispose.
+    /// The packet struct lives in zeroed unmanaged memory owned by this object; Dispose frees it and
+    /// the data of the last read.
     /// </summary>
     public class AVPacket : AVBase<FFmpeg.AVPacket>, IDisposable
     {
@@ -21,6 +21,7 @@ namespace ResyncMpeg2Audio
 
         public void Dispose()
         {
+            FFmpeg.av_free_packet(Ptr);
             Marshal.FreeHGlobal(Ptr);
         }
     }

@@ -158,16 +158,18 @@ namespace Tao.FFmpeg
             public int width, height, nb_samples, format;
         }
 
-        /// <summary>An open file: the library's context, the packet its reads fill and the streams.</summary>
+        /// <summary>An open file: the library's context and the streams.</summary>
         private sealed class Input
         {
-            public IntPtr Native, Packet;
+            public IntPtr Native;
             public IntPtr[] Streams;
         }
 
         private static readonly ConcurrentDictionary<IntPtr, Input> Inputs = new ConcurrentDictionary<IntPtr, Input>();
         /// <summary>This stand-in's AVCodecContext blocks and the library's contexts behind them.</summary>
         private static readonly ConcurrentDictionary<IntPtr, IntPtr> CodecContexts = new ConcurrentDictionary<IntPtr, IntPtr>();
+        /// <summary>The caller's packets and the library's packets that hold their data.</summary>
+        private static readonly ConcurrentDictionary<IntPtr, IntPtr> Packets = new ConcurrentDictionary<IntPtr, IntPtr>();
 
         /// <summary>FFmpeg 5.1 registers its formats and codecs by itself.</summary>
         public static void av_register_all()
@@ -182,7 +184,7 @@ namespace Tao.FFmpeg
             if (ret < 0)
                 return ret;
             ic_ptr = Alloc(new AVFormatContext { streams = new IntPtr[MAX_STREAMS] });
-            Inputs[ic_ptr] = new Input { Native = native, Packet = Lib.av_packet_alloc(), Streams = new IntPtr[0] };
+            Inputs[ic_ptr] = new Input { Native = native, Streams = new IntPtr[0] };
             return 0;
         }
 
@@ -210,20 +212,32 @@ namespace Tao.FFmpeg
         }
 
         /// <summary>
-        /// Fills the caller's packet; its data stays valid until the next read on the file. Returns
-        /// -5 at end of file.
+        /// Fills the caller's packet, whose data stays allocated until av_free_packet. Returns -5
+        /// at end of file.
         /// </summary>
         public static int av_read_frame(IntPtr s, IntPtr pkt)
         {
             var input = Inputs[s];
-            Lib.av_packet_unref(input.Packet);
-            var ret = Lib.av_read_frame(input.Native, input.Packet);
+            var native = Lib.av_packet_alloc();
+            var ret = Lib.av_read_frame(input.Native, native);
             if (ret < 0)
+            {
+                Lib.av_packet_free(ref native);
                 return ret == AVERROR_EOF ? -5 : ret;
-            var packet = Read<NativePacket>(input.Packet);
+            }
+            Packets[pkt] = native;
+            var packet = Read<NativePacket>(native);
             Marshal.StructureToPtr(new AVPacket { pts = packet.pts, dts = packet.dts, data = packet.data, size = packet.size, stream_index = packet.stream_index }, pkt, false);
             WriteFormatContext(s, input);
             return 0;
+        }
+
+        /// <summary>Frees the data that a read gave the packet; the packet itself stays.</summary>
+        public static void av_free_packet(IntPtr pkt)
+        {
+            IntPtr native;
+            if (Packets.TryRemove(pkt, out native))
+                Lib.av_packet_free(ref native);
         }
 
         public static void av_close_input_file(IntPtr s)
@@ -240,7 +254,6 @@ namespace Tao.FFmpeg
                 Marshal.FreeHGlobal(ctx);
                 Marshal.FreeHGlobal(stream);
             }
-            Lib.av_packet_free(ref input.Packet);
             Lib.avformat_close_input(ref input.Native);
             Marshal.FreeHGlobal(s);
         }
@@ -388,7 +401,6 @@ namespace Tao.FFmpeg
             [DllImport(Codec)] public static extern int avcodec_send_packet(IntPtr avctx, IntPtr avpkt);
             [DllImport(Codec)] public static extern int avcodec_receive_frame(IntPtr avctx, IntPtr frame);
             [DllImport(Codec)] public static extern IntPtr av_packet_alloc();
-            [DllImport(Codec)] public static extern void av_packet_unref(IntPtr pkt);
             [DllImport(Codec)] public static extern void av_packet_free(ref IntPtr pkt);
             [DllImport(Util)] public static extern IntPtr av_frame_alloc();
             [DllImport(Util)] public static extern void av_frame_free(ref IntPtr frame);
