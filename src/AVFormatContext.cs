@@ -37,6 +37,7 @@ namespace ResyncMpeg2Audio
         {
             var packet = new AVPacket();
             var result = FFmpeg.av_read_frame(Ptr, packet.Ptr);
+            PtrChanged();
             // -5 is treated as end of file, giving null rather than an exception; any other
             // negative code throws.
             if (result < 0)
@@ -57,6 +58,7 @@ namespace ResyncMpeg2Audio
         {
             FFmpeg.av_free_packet(packet.Ptr);
             var result = FFmpeg.av_read_frame(Ptr, packet.Ptr);
+            PtrChanged();
             if (result == -5)    // EOF
                 return false;
             if (result < 0)

@@ -12,6 +12,7 @@ namespace ResyncMpeg2Audio.Tests
         {
             using (var file = new AVFormatContext(Media.Plain))
             {
+                var opened = file.Position;
                 var video = file.Streams.Single(s => s.IsVideoStream);
                 var audio = file.Streams.Single(s => s.IsAudioStream);
                 Assert.Equal(25, video.FrameRate);
@@ -40,8 +41,7 @@ namespace ResyncMpeg2Audio.Tests
                     }
                 Assert.InRange(pictures, 99, 100);
                 Assert.InRange(audioPackets, 166, 168);
-                file.PtrChanged();
-                Assert.True(file.Position > 0);
+                Assert.True(file.Position > opened);
             }
         }
 
