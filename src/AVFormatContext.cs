@@ -17,7 +17,10 @@ namespace ResyncMpeg2Audio
                 throw new FFException();
 
             if (FFmpeg.av_find_stream_info(ctx) < 0)
+            {
+                FFmpeg.av_close_input_file(ctx);
                 throw new FFException();
+            }
 
             Ptr = ctx;
 
