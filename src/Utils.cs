@@ -58,8 +58,8 @@ namespace ResyncMpeg2Audio
         {
             for (int i = 0; i < Frames.Count; i++)
             {
-                // Both desyncs are in seconds. The original desync compares the frame's own
-                // timestamp with its ideal sample.
+                // Both desyncs are in seconds. The original desync compares the frame's place in
+                // the file, as the script counts frames, with the sample that plays at its timestamp.
                 Frames[i].DesyncOrig = Frames[i].Index / VideoRate - Frames[i].IdealAudioSample / AudioRate;
                 // The resynced sample is the fitted start plus whole frames of audio.
                 Frames[i].DesyncNew = (BestAudioStart + i * AudioRate / VideoRate - Frames[i].IdealAudioSample) / AudioRate;
