@@ -34,13 +34,12 @@ namespace ResyncMpeg2Audio
 
         public IList<AVStream> Streams { get; private set; }
 
-        public long Position { get { return Raw.pb.pos; } }
+        public long Position { get { PtrChanged(); return Raw.pb.pos; } }
 
         public AVPacket ReadPacket()
         {
             var packet = new AVPacket();
             var result = FFmpeg.av_read_frame(Ptr, packet.Ptr);
-            PtrChanged();
             // -5 is treated as end of file, giving null rather than an exception; any other
             // negative code throws.
             if (result < 0)
@@ -61,7 +60,6 @@ namespace ResyncMpeg2Audio
         {
             FFmpeg.av_free_packet(packet.Ptr);
             var result = FFmpeg.av_read_frame(Ptr, packet.Ptr);
-            PtrChanged();
             if (result == -5)    // EOF
                 return false;
             if (result < 0)
