@@ -173,8 +173,8 @@ namespace ResyncMpeg2Audio
                     return null;
                 var si = new Sequence
                 {
-                    AudioRate = 254016000000.0 / l.audio.SubClip.Clip.FrameRate,
-                    VideoRate = 254016000000.0 / l.video.SubClip.Clip.FrameRate,
+                    AudioRate = (double) PremFile.Second / l.audio.SubClip.Clip.FrameRate,
+                    VideoRate = (double) PremFile.Second / l.video.SubClip.Clip.FrameRate,
                 };
                 // The rates are compared exactly. A clip whose rates differ at all from the
                 // analysed file is skipped.
