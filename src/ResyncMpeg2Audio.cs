@@ -171,20 +171,20 @@ namespace ResyncMpeg2Audio
                 var file = medias.GetOrDefault(l.video.MediaSource.Media.ActualMediaFilePath);
                 if (file == null)
                     return null;
-                var si = new Sequence
+                var seq = new Sequence
                 {
                     AudioRate = (double) PremFile.Second / l.audio.SubClip.Clip.FrameRate,
                     VideoRate = (double) PremFile.Second / l.video.SubClip.Clip.FrameRate,
                 };
                 // The rates are compared exactly. A clip whose rates differ at all from the
                 // analysed file is skipped.
-                if (si.VideoRate != file.VideoRate)
+                if (seq.VideoRate != file.VideoRate)
                     return null;
-                if (si.AudioRate != file.AudioRate)
+                if (seq.AudioRate != file.AudioRate)
                     return null;
                 // Frames in the half-open range [frameIn, frameOut).
-                si.Frames = file.VideoFrames.Where(f => f.Index >= frameIn && f.Index < frameOut).ToList();
-                return new { audio = l.audio, video = l.video, file, seq = si };
+                seq.Frames = file.VideoFrames.Where(f => f.Index >= frameIn && f.Index < frameOut).ToList();
+                return new { audio = l.audio, video = l.video, file, seq };
             })
             .Where(info => info != null)
             .ToList();
