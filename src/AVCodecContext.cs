@@ -32,7 +32,7 @@ namespace ResyncMpeg2Audio
 
         public override string ToString()
         {
-            return string.Format("AVCodecContext: " + Description);
+            return "AVCodecContext: " + Description;
         }
 
         public AVCodec FindDecoder()

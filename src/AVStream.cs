@@ -23,7 +23,7 @@ namespace ResyncMpeg2Audio
         /// Real frame rate as num/den, e.g. 30000/1001 gives about 29.97; a zero denominator yields
         /// infinity or NaN, not an exception.
         /// </summary>
-        public double FrameRate { get { return (double) Raw.r_frame_rate.num / (double) Raw.r_frame_rate.den; } }
+        public double FrameRate { get { return (double) Raw.r_frame_rate.num / Raw.r_frame_rate.den; } }
 
         public double SampleRate { get { return CodecContext.Raw.sample_rate; } }
 

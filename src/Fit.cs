@@ -41,7 +41,7 @@ namespace ResyncMpeg2Audio
                 }
                 // This is the population deviation. If no point is active it is NaN, the
                 // comparison fails and discarding continues.
-                var euStdev = Math.Sqrt((euS / count));
+                var euStdev = Math.Sqrt(euS / count);
                 if (euStdev < stdevLimit)
                     return;
                 // Discards at most a fifteenth of the outlier budget per round, e.g. 1000 points
