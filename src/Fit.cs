@@ -27,7 +27,7 @@ namespace ResyncMpeg2Audio
                 Regress(points, knownSlope, out slope, out offset);
                 int count = 0;
                 // Welford's running mean and variance of the squared errors of active points.
-                double euM = 0, euS = 0;
+                double errorMean = 0, errorM2 = 0;
                 foreach (var pt in points)
                 {
                     if (!pt.Active)
@@ -35,14 +35,14 @@ namespace ResyncMpeg2Audio
                     count++;
                     pt.Error = slope * pt.X + offset - pt.Y;
                     pt.Error = pt.Error * pt.Error;
-                    var delta = pt.Error - euM;
-                    euM += delta / count;
-                    euS += delta * (pt.Error - euM);
+                    var delta = pt.Error - errorMean;
+                    errorMean += delta / count;
+                    errorM2 += delta * (pt.Error - errorMean);
                 }
                 // This is the population deviation. If no point is active it is NaN, the
                 // comparison fails and discarding continues.
-                var euStdev = Math.Sqrt(euS / count);
-                if (euStdev < stdevLimit)
+                var errorStdev = Math.Sqrt(errorM2 / count);
+                if (errorStdev < stdevLimit)
                     return;
                 // Discards at most a fifteenth of the outlier budget per round, e.g. 1000 points
                 // give a budget of 200 and at most 14 per round.
@@ -56,7 +56,7 @@ namespace ResyncMpeg2Audio
                                 worst = pt;
                     // If even the worst point lies under half the deviation, dropping points would
                     // no longer tighten the fit.
-                    if (i == 0 && worst.Error < euStdev * 0.5) // we're done, no need to discard more, the R^2 won't improve
+                    if (i == 0 && worst.Error < errorStdev * 0.5) // we're done, no need to discard more, the R^2 won't improve
                         return;
                     worst.Active = false;
                 }
