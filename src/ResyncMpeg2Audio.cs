@@ -16,7 +16,7 @@ namespace ResyncMpeg2Audio
         static string InputFilename, OutputFilename;
 
         /* example usage:
-         * ResyncMpeg2Audio.exe input.mpg output.mpg
+         * ResyncMpeg2Audio.exe input.mpg output.avs
          * ResyncMpeg2Audio.exe input.prproj output.prproj
          */
 
